@@ -52,7 +52,7 @@ public sealed class Window : IDisposable {
     // case only: keys sent to a window carry no shift) and presses Return.
     internal Dictionary<string, object> Dialog(string title, string text, string op, object args = null) {
         var call = Task.Run(() => Call(op, args));
-        var dialog = Xdotool("search --sync --name \"^" + title + "$\"").Split('\n')[0];
+        var dialog = Xdotool("search --sync --onlyvisible --name \"^" + title + "$\"").Split('\n')[0];
         Thread.Sleep(1000);
         if (text != null) Xdotool("type --window " + dialog + " \"" + text + "\"");
         Xdotool("key --window " + dialog + " Return");
@@ -139,6 +139,27 @@ public class WindowJobs {
             Assert.Equal(target, Window.Data(window.Dialog("Save As", target, "export", new { name = "daypack.md", text = "# روز" })));
             Assert.Equal("# روز", File.ReadAllText(target));
             Assert.NotNull(window.Dialog("Save As", window.Home + "/x.md", "export", new { name = "daypack.md", text = "-" })["error"]);
+        }
+    }
+
+    [Fact]
+    public void ThePageShowsTheLiveTasks() {
+        using (var window = new Window()) {
+            Window.Data(window.Call("save", new { revision = 0, payload = "{\"nodes\":["
+                + "{\"kind\":\"task\",\"id\":\"a\",\"title\":\"خرید نان\",\"status\":\"open\",\"trash\":null},"
+                + "{\"kind\":\"task\",\"id\":\"b\",\"title\":\"ورزش\",\"status\":\"done\",\"trash\":null},"
+                + "{\"kind\":\"task\",\"id\":\"c\",\"title\":\"دورریخته\",\"status\":\"open\",\"trash\":1}]}" }));
+            var start = new ProcessStartInfo("chromium", "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking"
+                + " --disable-component-update --disable-sync --user-data-dir=" + Jobs.NewFolder() + " --virtual-time-budget=10000 --dump-dom " + window.Url + "index.html") {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = System.Text.Encoding.UTF8
+            };
+            using (var chromium = Process.Start(start)) {
+                chromium.StandardError.ReadToEndAsync();
+                var dom = chromium.StandardOutput.ReadToEnd();
+                Assert.Contains("<li class=\"open\"><input type=\"checkbox\"><span> خرید نان </span>", dom);
+                Assert.Contains("<li class=\"done\"><input type=\"checkbox\"><span> ورزش </span>", dom);
+                Assert.DoesNotContain("دورریخته", dom);
+            }
         }
     }
 }
