@@ -22,6 +22,8 @@ public sealed class Window : IDisposable {
         port.Stop();
         var start = new ProcessStartInfo(Path.Combine(Jobs.Bin, "daypack.exe"), "--data-dir \"" + Home + "\"") { UseShellExecute = false };
         start.EnvironmentVariables["DAYPACK_LISTEN"] = Url;
+        // The folder dialog offers the home folder as "Personal".
+        start.EnvironmentVariables["HOME"] = Home;
         process = Process.Start(start);
         for (var tries = 0; ; tries++) {
             try { new WebClient().DownloadString(Url + "index.html"); return; }
@@ -48,14 +50,15 @@ public sealed class Window : IDisposable {
         return reply["data"];
     }
 
-    // Answers a dialog the call opens: waits for its window, types into its focused field (lower
-    // case only: keys sent to a window carry no shift) and presses Return.
-    internal Dictionary<string, object> Dialog(string title, string text, string op, object args = null) {
+    internal const string Return = "key --window {0} Return";
+
+    // Answers a dialog the call opens: waits for its window, then runs each xdotool step on it. Keys
+    // sent to a window carry no shift, so typed text is lower case only.
+    internal Dictionary<string, object> Dialog(string title, string op, object args, params string[] steps) {
         var call = Task.Run(() => Call(op, args));
         var dialog = Xdotool("search --sync --onlyvisible --name \"^" + title + "$\"").Split('\n')[0];
         Thread.Sleep(1000);
-        if (text != null) Xdotool("type --window " + dialog + " \"" + text + "\"");
-        Xdotool("key --window " + dialog + " Return");
+        foreach (var step in steps) Xdotool(string.Format(step, dialog));
         Assert.True(call.Wait(30000));
         return call.Result;
     }
@@ -77,6 +80,8 @@ public sealed class Window : IDisposable {
 
 public class WindowJobs {
     static Dictionary<string, object> Map(object data) { return (Dictionary<string, object>)data; }
+
+    static string Type(string text) { return "type --window {0} \"" + text + "\""; }
 
     [Fact]
     public void RequestsOutsideTheRulesAreRefused() {
@@ -115,15 +120,28 @@ public class WindowJobs {
     }
 
     [Fact]
+    public void APickedFolderIsKeptAndBackedUpIntoAtOnce() {
+        using (var window = new Window()) {
+            Window.Data(window.Call("save", new { payload = "{}", revision = 0 }));
+            Assert.NotNull(Window.Data(window.Call("auto")));
+            // Clicks "Personal" (the home folder), then OK.
+            var settings = Map(Window.Data(window.Dialog("Browse For Folder", "folder", null, "mousemove --window {0} 100 87 click 1", "mousemove --window {0} 175 296 click 1")));
+            Assert.Equal(window.Home, settings["folder"]);
+            Assert.Contains("folder", File.ReadAllText(Path.Combine(window.Home, "device.json")));
+            Assert.StartsWith(Path.Combine(window.Home, "daypack-auto-"), (string)Window.Data(window.Call("auto")));
+        }
+    }
+
+    [Fact]
     public void BackupInspectAndRestoreThroughTheirDialogs() {
         using (var window = new Window()) {
             Window.Data(window.Call("save", new { payload = "{\"v\":1}", revision = 0 }));
-            var backup = (string)Window.Data(window.Dialog("Browse For Folder", null, "backup"));
+            var backup = (string)Window.Data(window.Dialog("Browse For Folder", "backup", null, Window.Return));
             Assert.Equal("{\"v\":1}", Database.Inspect(backup).Payload);
             var picked = window.Home + "/picked.daypack";
             File.Copy(backup, picked);
             Window.Data(window.Call("save", new { payload = "{\"v\":2}", revision = 1 }));
-            var token = Map(Window.Data(window.Dialog("Open", picked, "inspect")))["token"];
+            var token = Map(Window.Data(window.Dialog("Open", "inspect", null, Type(picked), Window.Return)))["token"];
             Window.Data(window.Call("save", new { payload = "{\"v\":3}", revision = 2 }));
             Assert.NotNull(window.Call("restore", new { token, revision = 2 })["error"]);
             var restored = Map(Window.Data(window.Call("restore", new { token, revision = 3 })));
@@ -136,9 +154,9 @@ public class WindowJobs {
     public void ExportWritesOutsideTheDataFolderOnly() {
         using (var window = new Window()) {
             var target = window.Home + "-export.md";
-            Assert.Equal(target, Window.Data(window.Dialog("Save As", target, "export", new { name = "daypack.md", text = "# روز" })));
+            Assert.Equal(target, Window.Data(window.Dialog("Save As", "export", new { name = "daypack.md", text = "# روز" }, Type(target), Window.Return)));
             Assert.Equal("# روز", File.ReadAllText(target));
-            Assert.NotNull(window.Dialog("Save As", window.Home + "/x.md", "export", new { name = "daypack.md", text = "-" })["error"]);
+            Assert.NotNull(window.Dialog("Save As", "export", new { name = "daypack.md", text = "-" }, Type(window.Home + "/x.md"), Window.Return)["error"]);
         }
     }
 
