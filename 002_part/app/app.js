@@ -46,7 +46,8 @@ async function refresh() {
   if (await call('auto')) showSettings(await call('settings'));
 }
 
-const tasks = () => model.nodes.filter(node => node.kind === 'task' && node.trash == null);
+const live = nodes => nodes.filter(node => node.kind === 'task' && node.trash == null);
+const tasks = () => live(model.nodes);
 
 function render() {
   const list = $('tasks');
@@ -106,7 +107,7 @@ $('inspect').onclick = act(async () => {
   $('restore').hidden = !info;
   if (!info) return;
   token = info.token;
-  const count = (JSON.parse(info.backup.payload).nodes || []).filter(node => node.kind === 'task' && node.trash == null).length;
+  const count = live(JSON.parse(info.backup.payload).nodes || []).length;
   $('restoreInfo').textContent = info.name + ' — ساخته‌شده در ' + when(info.backup.created) + ' — ' + count + ' کار';
 });
 $('doRestore').onclick = act(async () => {
