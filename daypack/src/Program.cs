@@ -185,7 +185,7 @@ internal sealed class Daypack : Form {
         return new { payload = entry.Payload, revision = entry.Revision, created = entry.Created, schema = entry.Schema };
     }
 
-    private void SetPrefs() {
+    private void SavePrefs() {
         var temp = prefPath + ".tmp";
         File.WriteAllText(temp, json.Serialize(prefs), Utf8);
         // File.Replace needs an existing destination, so the first save moves the temp file into
@@ -229,7 +229,7 @@ internal sealed class Daypack : Form {
             prefs["last"] = DateTime.UtcNow.ToString("o");
             prefs["lastPath"] = path;
             if (kind == "auto") prefs["lastAuto"] = DateTime.UtcNow.ToString("o");
-            SetPrefs();
+            SavePrefs();
         }
         if (kind == "auto") {
             // The pattern and the regex restrict pruning to well-formed auto backup names from
@@ -346,15 +346,15 @@ internal sealed class Daypack : Form {
         if (due) focusChime.Play();
     }
 
-    private object Dispatch(string op, Dictionary<string, object> a) {
+    private object Dispatch(string op, Dictionary<string, object> request) {
         switch (op) {
             // Loading also schedules chimes, so reminders are armed from stored data before the
             // first save.
             case "load": { var e = db.Read(); ScheduleSounds(e.Payload); return Info(e); }
             case "settings": return Settings();
             case "save": {
-                var payload = Get(a, "payload");
-                var revision = db.Write(payload, Convert.ToInt64(a["revision"]), "live", null);
+                var payload = Get(request, "payload");
+                var revision = db.Write(payload, Convert.ToInt64(request["revision"]), "live", null);
                 ScheduleSounds(payload);
                 return new { revision = revision };
             }
@@ -365,7 +365,7 @@ internal sealed class Daypack : Form {
                 // Clearing lastAuto makes the next auto request back up into the newly chosen
                 // folder right away.
                 prefs.Remove("lastAuto");
-                SetPrefs();
+                SavePrefs();
                 return Settings();
             }
             case "backup": {
@@ -400,11 +400,11 @@ internal sealed class Daypack : Form {
             }
             case "cancelRestore": token = null; pending = null; return null;
             case "restore": {
-                if (pending == null || token != Get(a, "token")) throw new InvalidOperationException("بکاپ را دوباره انتخاب کنید.");
+                if (pending == null || token != Get(request, "token")) throw new InvalidOperationException("بکاپ را دوباره انتخاب کنید.");
                 var current = db.Read();
                 // The page must send the revision it last saw. If the live data changed since
                 // then, the restore stops before anything is written.
-                if (current.Revision != Convert.ToInt64(a["revision"])) throw new IOException("داده تغییر کرده است. بازیابی را دوباره آغاز کنید.");
+                if (current.Revision != Convert.ToInt64(request["revision"])) throw new IOException("داده تغییر کرده است. بازیابی را دوباره آغاز کنید.");
                 // The current data is copied to the Safety folder before it is overwritten. No
                 // copy is made when there is no live data to lose.
                 var safety = current.Payload == null ? null : Backup(Path.Combine(home, "Safety"), "safety");
@@ -415,12 +415,12 @@ internal sealed class Daypack : Form {
                 token = null; pending = null;
                 return new { revision = db.Read().Revision, safety = safety };
             }
-            case "copyText": Clipboard.SetText(Get(a, "text")); return true;
+            case "copyText": Clipboard.SetText(Get(request, "text")); return true;
             case "export": {
                 if (picking) return null;
                 picking = true;
                 try {
-                    var name = Get(a, "name");
+                    var name = Get(request, "name");
                     using (var dialog = new SaveFileDialog {
                         FileName = name,
                         Filter = name.EndsWith(".csv") ? "CSV (*.csv)|*.csv" : name.EndsWith(".txt") ? "Text (*.txt)|*.txt" : "Markdown (*.md)|*.md",
@@ -437,7 +437,7 @@ internal sealed class Daypack : Form {
                         // finally block removes any leftover temp file.
                         var temp = target + "." + Guid.NewGuid().ToString("N") + ".partial";
                         try {
-                            File.WriteAllText(temp, Get(a, "text"), Utf8);
+                            File.WriteAllText(temp, Get(request, "text"), Utf8);
                             if (File.Exists(target)) File.Replace(temp, target, null);
                             else File.Move(temp, target);
                             return target;
